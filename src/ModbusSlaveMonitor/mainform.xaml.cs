@@ -133,7 +133,10 @@ namespace ModbusSlaveMonitor
 
         void Slave_OnIncomingLogEntry(LogEntry[] log)
         {
-            
+            foreach (LogEntry entry in log)
+            {
+                Console.WriteLine(entry);
+            }
         }
         #endregion
 
