@@ -45,7 +45,7 @@ namespace ModbusSlaveMonitor
             }
             catch (Exception f)
             {
-
+                MessageBox.Show("The Modbus slave could not start: " + f.Message, Title);
             }
         }
 
@@ -128,6 +128,7 @@ namespace ModbusSlaveMonitor
             }
             catch (Exception ex)
             {
+                MessageBox.Show("Coil 1 could not be reset: " + ex.Message, Title);
             }
         }
 
