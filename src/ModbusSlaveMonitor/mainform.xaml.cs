@@ -111,8 +111,6 @@ namespace ModbusSlaveMonitor
             modbusSlave.OnIncomingLogEntry -= Slave_OnIncomingLogEntry;
             modbusSlave.Listener.Clear();
             modbusSlave.Dispose();
-            // Only clears the parameter; the slave field keeps its reference.
-            modbusSlave = null;
         }
 
         private void ResetCoilButton_Click(object sender, System.Windows.RoutedEventArgs e)
